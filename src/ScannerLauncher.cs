@@ -19,7 +19,7 @@ class ScannerLauncher
         ps.Append("\r\n");
         ps.Append("$finalKey = \"\"\r\n");
         ps.Append("try {\r\n");
-        ps.Append("    $envPath = Join-Path $PSScriptRoot \".env\"\r\n");
+        ps.Append("    $envPath = Join-Path $PWD \".env\"\r\n");
         ps.Append("    if (Test-Path $envPath) {\r\n");
         ps.Append("        $parts = (Get-Content $envPath | Where-Object { $_ -match \"GEMINI_API_KEY\" }) -split \"=\"\r\n");
         // Keeps the text after the first '=', cuts any trailing '#' comment, then strips spaces
@@ -62,7 +62,7 @@ class ScannerLauncher
         ps.Append("$installDate = Get-Date # Placeholder\r\n");
         ps.Append("if ($os.InstallDate) {\r\n");
         ps.Append("    try {\r\n");
-        ps.Append("        $installDate = [Management.ManagementDateTimeConverter]::ToDateTime($os.InstallDate)\r\n");
+        ps.Append("        $installDate = $os.InstallDate\r\n");
         // Whole days divided by 365, rounded to one decimal. For example, 730 days gives 2.0. A
         // bad WMI date resets the age to 0.
         ps.Append("        $sysAgeYears = [Math]::Round((New-TimeSpan -Start $installDate -End (Get-Date)).Days / 365, 1)\r\n");
@@ -81,7 +81,7 @@ class ScannerLauncher
         ps.Append("if ($vramBytes -eq 4294967295 -or $vramBytes -le 4294967296) {\r\n");
         ps.Append("    try {\r\n");
         ps.Append("        $regPath = \"HKLM:\\SYSTEM\\CurrentControlSet\\Control\\Class\\{4d36e968-e325-11ce-bfc1-08002be10318}\\000*\"\r\n");
-        ps.Append("        $regVram = Get-ItemProperty $regPath -ErrorAction SilentlyContinue | Where-Object { $_.HardwareInformation.MemorySize } | Select-Object -ExpandProperty HardwareInformation.MemorySize -First 1\r\n");
+        ps.Append("        $regVram = Get-ItemProperty $regPath -ErrorAction SilentlyContinue | Where-Object { $_.'HardwareInformation.MemorySize' } | Select-Object -ExpandProperty HardwareInformation.MemorySize -First 1\r\n");
         ps.Append("        if ($regVram) { $vramBytes = [uint64]$regVram }\r\n");
         ps.Append("    } catch {}\r\n");
         ps.Append("}\r\n");
@@ -112,14 +112,14 @@ class ScannerLauncher
         ps.Append("    RAM = @{ TotalGB = if($mem){ [Math]::Round(($mem | Measure-Object -Property Capacity -Sum).Sum / 1GB) } else { [Math]::Round($sysInfo.TotalPhysicalMemory / 1GB) }; Type = $ramType; Speed = if($mem){$mem[0].Speed}else{0}; SlotsUsed = if($mem){$mem.Count}else{1}; TotalSlots = try { (Get-CimInstance Win32_PhysicalMemoryArray -ErrorAction SilentlyContinue).MemoryDevices[0] } catch { 2 } }\r\n");
         ps.Append("    GPU = @{ Model = if($gpu.Name){$gpu.Name}else{\"Standard Display Adapter\"}; VRAM_GB = $vramGB; DriverVersion = if($gpu.DriverVersion){$gpu.DriverVersion}else{\"Unknown\"} }\r\n");
         // When no disk is found, a single placeholder entry keeps Disk a non-empty array.
-        ps.Append("    Disk = if($disks){ @($disks | ForEach-Object { @{ Model = if($_.Model){$_.Model}else{$_.FriendlyName}; SizeGB = [Math]::Round($_.Size / 1GB, 0); Health = \"OK\"; BusType = if($_.InterfaceType){$_.InterfaceType}else{$_.BusType} } }) } else { @(@{Model=\"Primary Storage\"; SizeGB=0; Health=\"OK\"; BusType=\"SSD\"}) }\r\n");
+        ps.Append("    Disk = @(if($disks){ @($disks | ForEach-Object { @{ Model = if($_.Model){$_.Model}else{$_.FriendlyName}; SizeGB = [Math]::Round($_.Size / 1GB, 0); Health = \"OK\"; BusType = if($_.InterfaceType){$_.InterfaceType}else{$_.BusType} } }) } else { @(@{Model=\"Primary Storage\"; SizeGB=0; Health=\"OK\"; BusType=\"SSD\"}) })\r\n");
         ps.Append("    Motherboard = @{ Manufacturer = if($board.Manufacturer){$board.Manufacturer}else{$sysInfo.Manufacturer}; Model = if($board.Product){$board.Product}else{if($board.Name){$board.Name}else{\"Generic MB\"}} }\r\n");
         ps.Append("    System = @{ Manufacturer = if($sysInfo.Manufacturer){$sysInfo.Manufacturer}else{\"Unknown\"}; Model = if($sysInfo.Model){$sysInfo.Model}else{\"Unknown\"} }\r\n");
         ps.Append("    Maintenance = @{\r\n");
         ps.Append("        BatteryHealth = $batteryHealth;\r\n");
         ps.Append("        SystemAgeYears = $sysAgeYears;\r\n");
-        ps.Append("        OSInstallDate = if($os.InstallDate){ ([Management.ManagementDateTimeConverter]::ToDateTime($os.InstallDate)).ToString(\"yyyy-MM-dd\") }else{\"Unknown\"};\r\n");
-        ps.Append("        HardwareDate = if($bios.ReleaseDate){ ([Management.ManagementDateTimeConverter]::ToDateTime($bios.ReleaseDate)).ToString(\"yyyy-MM-dd\") }else{\"Unknown\"}\r\n");
+        ps.Append("        OSInstallDate = if($os.InstallDate){ $os.InstallDate.ToString(\"yyyy-MM-dd\") }else{\"Unknown\"};\r\n");
+        ps.Append("        HardwareDate = if($bios.ReleaseDate){ $bios.ReleaseDate.ToString(\"yyyy-MM-dd\") }else{\"Unknown\"}\r\n");
         ps.Append("    }\r\n");
         // If the adapter reports no current mode, the display defaults to 1920x1080 at 60 Hz.
         ps.Append("    Display = @{ Width = if($gpu.CurrentHorizontalResolution){$gpu.CurrentHorizontalResolution}else{1920}; Height = if($gpu.CurrentVerticalResolution){$gpu.CurrentVerticalResolution}else{1080}; RefreshRate = if($gpu.CurrentRefreshRate){$gpu.CurrentRefreshRate}else{60} }\r\n");
@@ -134,7 +134,7 @@ class ScannerLauncher
         // The key is placed between single quotes in a JavaScript literal. If no key was read, an
         // empty string is written.
         ps.Append("    $configText = \"const CONFIG = { GeminiKey: '\" + $finalKey + \"' };\"\r\n");
-        ps.Append("    [System.IO.File]::WriteAllText((Join-Path $PSScriptRoot \"config.js\"), $configText, [System.Text.Encoding]::UTF8)\r\n");
+        ps.Append("    [System.IO.File]::WriteAllText((Join-Path $PWD \"config.js\"), $configText, [System.Text.Encoding]::UTF8)\r\n");
         ps.Append("} catch {}\r\n");
 
         // The script is saved to a fixed name in the temp folder, so each run overwrites the
