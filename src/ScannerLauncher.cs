@@ -165,6 +165,10 @@ class ScannerLauncher
             {
                 File.Delete(scriptPath);
             }
+            if (p.ExitCode != 0)
+            {
+                throw new Exception("The scan script exited with code " + p.ExitCode);
+            }
 
             string msg = "[PC UP CHECK] System precision analysis complete!\n\n" +
                          "1. Your PC specs have been automatically copied to the clipboard.\n" +
@@ -174,8 +178,8 @@ class ScannerLauncher
         }
         catch (Exception ex)
         {
-            // Errors writing the file or starting PowerShell land here. Errors inside the script
-            // are caught or silenced there, so they never reach this handler.
+            // Errors writing the file or starting PowerShell, and a script that exits with an error,
+            // land here. Errors that the script catches or silences never reach this handler.
             MessageBox.Show("An error occurred during execution: " + ex.Message, "PC Up Check", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
